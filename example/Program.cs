@@ -42,13 +42,12 @@ namespace OdinsLatch.Example
             Player.m_localPlayer = player;
             GameObject doorObject = new GameObject("wood_door(Clone)", typeof(ZNetView), typeof(Door), typeof(Piece));
             doorObject.transform.position = new Vector3(10f, 0f, 10f);
-            doorObject.GetComponent<Door>().m_name = "$piece_wooddoor";
+            Door door = doorObject.GetComponent<Door>();
+            door.m_name = "$piece_wooddoor";
             doorObject.GetComponent<Piece>().m_creator = 1;
 
             Say("You open the wood door and walk off to the field.");
-            player.transform.position = new Vector3(10f, 0f, 8f);
-            doorObject.GetComponent<Door>().Interact(player, false, false);
-            player.transform.position = new Vector3(40f, 0f, 45f);
+            OpenAndWalkOff(player, door);
             Play(10f);
 
             Say("A greydwarf spots you and comes for the house.");
@@ -60,14 +59,19 @@ namespace OdinsLatch.Example
 
             Say("You kill it, go back, open the door again and walk off while the sun sinks.");
             greydwarf.m_health = 0f;
-            player.transform.position = new Vector3(10f, 0f, 8f);
-            doorObject.GetComponent<Door>().Interact(player, false, false);
-            player.transform.position = new Vector3(40f, 0f, 45f);
+            OpenAndWalkOff(player, door);
             Play(200f);
 
             Say("The session ends.");
             UnityEngine.Object.Destroy(_manager);
             return 0;
+        }
+
+        private static void OpenAndWalkOff(Player player, Door door)
+        {
+            player.transform.position = new Vector3(10f, 0f, 8f);
+            door.Interact(player, false, false);
+            player.transform.position = new Vector3(40f, 0f, 45f);
         }
 
         /// <summary>Plays frames for the given game seconds, printing each line Odin shows as it appears.</summary>

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using HarmonyLib;
 using OdinsDuskHorn;
@@ -37,11 +38,13 @@ namespace OdinsLatch.Tests
         {
             Load();
             Harmony other = new Harmony("test.other");
-            other.Patch(AccessTools.Method(typeof(Door), "Interact"), postfix: new HarmonyMethod(typeof(JobTests), nameof(CountUse)));
+            MethodInfo interact = AccessTools.Method(typeof(Door), "Interact");
+            other.Patch(interact, postfix: new HarmonyMethod(typeof(JobTests), nameof(CountUse)));
             _uses = 0;
 
             Object.Destroy(Manager.GetComponent<Plugin>());
             OpenDoor();
+            Assert.Equal(new[] { "test.other" }, Harmony.GetPatchInfo(interact).Owners);
             other.UnpatchSelf();
 
             Assert.Equal(1, _uses);

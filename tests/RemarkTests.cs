@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using TMPro;
@@ -35,15 +36,16 @@ namespace OdinsLatch.Tests
             Greydwarf(10f, 0f);
             string[] expected = LinesFor("Enemy").Select(l => string.Format(l, "Greydwarf")).ToArray();
             Door door = OpenDoor();
-            string last = null;
+            List<string> said = new List<string> { null };
             for (int i = 0; i < 30; i++)
             {
                 Play(0.3f);
                 Assert.Contains(Line.text, expected);
-                Assert.NotEqual(last, Line.text);
-                last = Line.text;
+                Assert.NotEqual(said[^1], Line.text);
+                said.Add(Line.text);
                 door.Interact(Me, false, false);
             }
+            Assert.Contains(said, l => l != null && l.Contains("Greydwarf"));
         }
 
         [Theory]

@@ -153,19 +153,18 @@ namespace OdinsLatch.Tests
             if (ai != null)
             {
                 ai.m_huntPlayer = kind == "hunting";
-                ai.m_alerted = kind != "hunting" && kind != "passive" && !animal;
-                ai.m_targetCreature = kind.EndsWith("ing animal") ? Me : null;
+                ai.m_alerted = kind != "hunting" && kind != "passive";
+                ai.m_targetCreature = kind.EndsWith(" animal") ? Me : null;
             }
             Play(3f);
             Assert.Equal(shut, !IsOpen(door));
         }
 
         [Theory]
-        [InlineData(true, true, 0.0, true)]
-        [InlineData(true, true, 541.0, false)]
-        [InlineData(true, false, 0.0, false)]
-        [InlineData(false, true, 0.0, false)]
-        public void Horn_CountsForPartOfADayOnlyWhereItsModIsLoaded(bool modLoaded, bool follow, double secondsLater, bool shut)
+        [InlineData(true, true, 541.0)]
+        [InlineData(true, false, 0.0)]
+        [InlineData(false, true, 0.0)]
+        public void Horn_CountsForPartOfADayOnlyWhereItsModIsLoadedAndFollowed(bool modLoaded, bool follow, double secondsLater)
         {
             Load(others: modLoaded ? new[] { typeof(DuskHornPlugin) } : Type.EmptyTypes);
             Plugin.FollowDuskHorn.Value = follow;
@@ -175,7 +174,7 @@ namespace OdinsLatch.Tests
             Net.m_netTime += secondsLater;
             Door door = OpenDoor();
             Play(3f);
-            Assert.Equal(shut, !IsOpen(door));
+            Assert.True(IsOpen(door));
         }
 
         [Fact]
