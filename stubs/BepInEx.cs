@@ -20,12 +20,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -33,11 +31,10 @@ namespace BepInEx
     {
         public enum DependencyFlags
         {
-            HardDependency = 1,
             SoftDependency = 2,
         }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags)
         {
             this.DependencyGUID = DependencyGUID;
         }
@@ -62,7 +59,6 @@ namespace BepInEx
 
     public sealed class PluginInfo
     {
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 }
 
@@ -85,10 +81,8 @@ namespace BepInEx.Bootstrap
                 Type next = waiting.FirstOrDefault(t => t.GetCustomAttributes<BepInDependency>()
                     .All(d => !waiting.Any(w => w.GetCustomAttribute<BepInPlugin>().GUID == d.DependencyGUID))) ?? waiting[0];
                 waiting.Remove(next);
-                BepInPlugin metadata = next.GetCustomAttribute<BepInPlugin>();
-                PluginInfo info = new PluginInfo();
-                PluginInfos[metadata.GUID] = info;
-                info.Instance = (BaseUnityPlugin)manager.AddComponent(next);
+                PluginInfos[next.GetCustomAttribute<BepInPlugin>().GUID] = new PluginInfo();
+                manager.AddComponent(next);
             }
             return manager;
         }
@@ -122,9 +116,11 @@ namespace BepInEx.Configuration
         private readonly Dictionary<(string, string), string> _read = new Dictionary<(string, string), string>();
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
 
+        private readonly string _path;
+
         public ConfigFile(string path)
         {
-            ConfigFilePath = path;
+            _path = path;
             if (!File.Exists(path))
             {
                 return;
@@ -144,8 +140,6 @@ namespace BepInEx.Configuration
                 }
             }
         }
-
-        public string ConfigFilePath { get; }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -186,8 +180,8 @@ namespace BepInEx.Configuration
                     file.AppendLine($"{e.Key} = {e.Text}").AppendLine();
                 }
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
-            File.WriteAllText(ConfigFilePath, file.ToString());
+            Directory.CreateDirectory(Path.GetDirectoryName(_path));
+            File.WriteAllText(_path, file.ToString());
         }
     }
 

@@ -27,13 +27,11 @@ namespace TMPro
 
     public enum TextAlignmentOptions
     {
-        Left,
         Center,
     }
 
     public enum TextWrappingModes
     {
-        NoWrap,
         Normal,
     }
 }

@@ -108,11 +108,7 @@ namespace UnityEngine
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
     }
 
-    public class Behaviour : Component
-    {
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
     }
 
@@ -310,7 +306,7 @@ namespace UnityEngine
         ScreenSpaceOverlay,
     }
 
-    public sealed class Canvas : Behaviour
+    public sealed class Canvas : Component
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
