@@ -156,7 +156,7 @@ namespace OdinsLatch.Tests
             Play(0.1f);
 
             Assert.Equal(Messages.m_messageCenterText.font, Line.font);
-            Assert.Contains(Line.text, RemarkTests.LinesFor("Always"));
+            Assert.Contains(Line.text, LinesFor("Always"));
             Assert.Equal(0.5f, Line.color.a, 3);
             Play(1f);
             Assert.Equal(1f, Line.color.a);

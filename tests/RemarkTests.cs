@@ -1,7 +1,5 @@
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using TMPro;
 using UnityEngine.UI;
 using Xunit;
@@ -11,15 +9,6 @@ namespace OdinsLatch.Tests
     /// <summary>The rules of Odin's remarks on screen and of their scale.</summary>
     public class RemarkTests : Session
     {
-        /// <summary>The reason's own lines and the shared ones, as the latch holds them.</summary>
-        internal static string[] LinesFor(string reason)
-        {
-            BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;
-            IDictionary lines = (IDictionary)typeof(Latch).GetField("Lines", flags).GetValue(null);
-            string[] shared = (string[])typeof(Latch).GetField("Shared", flags).GetValue(null);
-            return lines.Keys.Cast<object>().Where(k => k.ToString() == reason).SelectMany(k => (string[])lines[k]).Concat(shared).ToArray();
-        }
-
         private void LoadClosing()
         {
             Load();

@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using BepInEx.Bootstrap;
 using TMPro;
@@ -65,10 +67,16 @@ namespace OdinsLatch.Tests
         {
             Directory.CreateDirectory("BepInEx/config");
             File.WriteAllText($"BepInEx/config/{Plugin.Guid}.cfg", config);
-            Type[] plugins = new Type[others.Length + 1];
-            others.CopyTo(plugins, 0);
-            plugins[others.Length] = typeof(Plugin);
-            Manager = Chainloader.Load(plugins);
+            Manager = Chainloader.Load(others.Append(typeof(Plugin)).ToArray());
+        }
+
+        /// <summary>The reason's own lines and the shared ones, as the latch holds them.</summary>
+        protected static string[] LinesFor(string reason)
+        {
+            BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;
+            IDictionary lines = (IDictionary)typeof(Latch).GetField("Lines", flags).GetValue(null);
+            string[] shared = (string[])typeof(Latch).GetField("Shared", flags).GetValue(null);
+            return lines.Keys.Cast<object>().Where(k => k.ToString() == reason).SelectMany(k => (string[])lines[k]).Concat(shared).ToArray();
         }
 
         protected void DayAt(double fraction) => Net.m_netTime = fraction * EnvMan.instance.m_dayLengthSec;
