@@ -26,7 +26,7 @@ namespace OdinsLatch
         internal static Latch Instance { get; private set; }
 
         /// <summary>A door state that couldn't be read.</summary>
-        internal const int Unknown = -2147483648;
+        internal const int Unknown = int.MinValue;
 
         /// <summary>Where Odin's remarks are shown.</summary>
         private OdinLine _line;
