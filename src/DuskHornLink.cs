@@ -34,14 +34,14 @@ namespace OdinsLatch
             }
             try
             {
-                MethodInfo senderHorn = AccessTools.Method(HornMethod);
-                if (senderHorn == null)
+                MethodInfo hornPlay = AccessTools.Method(HornMethod);
+                if (hornPlay == null)
                 {
                     Plugin.Log.LogInfo("Odin's Dusk Horn is here, but its horn has moved. Doors follow the clock instead.");
                     return;
                 }
                 harmony.Patch(
-                    senderHorn,
+                    hornPlay,
                     postfix: new HarmonyMethod(typeof(DuskHornLink), "OnHorn"));
                 Hooked = true;
                 Plugin.Log.LogInfo("Odin's Dusk Horn found. Doors shut when the horn sounds.");
