@@ -20,10 +20,10 @@ namespace OdinsLatch
         public const string Version = BuildInfo.Version;
 
         /// <summary>
-        /// Hides BaseUnityPlugin.Logger under a static name so patches and other static code can
+        /// Exposes BaseUnityPlugin.Logger under a static name so patches and other static code can
         /// log without a plugin instance; it is null until Awake runs.
         /// </summary>
-        internal static new BepInEx.Logging.ManualLogSource Log;
+        internal static BepInEx.Logging.ManualLogSource Log;
         internal static Harmony Patcher;
 
         // General
