@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using HarmonyLib;
 using OdinsDuskHorn;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace OdinsLatch.Tests
@@ -149,9 +148,7 @@ namespace OdinsLatch.Tests
         [Fact]
         public void Remark_ShowsOneLineInTheGamesFontAndFades()
         {
-            Load();
-            Plugin.AlwaysClose.Value = true;
-            Plugin.CloseDelay.Value = 0f;
+            LoadClosing();
             OpenDoor();
             Play(0.1f);
 
@@ -167,16 +164,14 @@ namespace OdinsLatch.Tests
         [Fact]
         public void TextScale_FollowsTheScreenTheGuiScaleAndTheSetting()
         {
-            Load();
-            Plugin.AlwaysClose.Value = true;
-            Plugin.CloseDelay.Value = 0f;
+            LoadClosing();
             OpenDoor();
             Play(0.1f);
             Screen.width = 2560;
             GuiScaler.m_largeGuiScale = 1.1f;
             Plugin.TextScale.Value = 1.5f;
             Play(0.1f);
-            Assert.Equal(1.65f, Manager.transform.GetChild(0).GetComponent<CanvasScaler>().scaleFactor, 4);
+            Assert.Equal(1.65f, Scaler.scaleFactor, 4);
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using TMPro;
-using UnityEngine.UI;
 using Xunit;
 
 namespace OdinsLatch.Tests
@@ -9,13 +8,6 @@ namespace OdinsLatch.Tests
     /// <summary>The rules of Odin's remarks on screen and of their scale.</summary>
     public class RemarkTests : Session
     {
-        private void LoadClosing()
-        {
-            Load();
-            Plugin.AlwaysClose.Value = true;
-            Plugin.CloseDelay.Value = 0f;
-        }
-
         [Fact]
         public void Remark_NamesTheCreatureAndNeverSaysTheSameLineTwiceInARow()
         {
@@ -90,7 +82,7 @@ namespace OdinsLatch.Tests
             GuiScaler.m_largeGuiScale = 0f;
             OpenDoor();
             Play(0.2f);
-            Assert.Equal(2f, Manager.transform.GetChild(0).GetComponent<CanvasScaler>().scaleFactor, 4);
+            Assert.Equal(2f, Scaler.scaleFactor, 4);
         }
     }
 }

@@ -6,6 +6,7 @@ using System.Reflection;
 using BepInEx.Bootstrap;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 // The plugin keeps static state, so tests run one at a time.
@@ -60,6 +61,9 @@ namespace OdinsLatch.Tests
         /// <summary>Odin's line under the plugin's canvas, or null before his first remark.</summary>
         protected TMP_Text Line => Manager.transform.childCount > 0 ? Manager.transform.GetChild(0).GetChild(0).GetComponent<TMP_Text>() : null;
 
+        /// <summary>The scaler on the plugin's canvas, made with Odin's first remark.</summary>
+        protected CanvasScaler Scaler => Manager.transform.GetChild(0).GetComponent<CanvasScaler>();
+
         protected string Text => Log.ToString();
 
         /// <summary>Loads the plugin, and any other plugin given, through the loader, with DebugLog on unless the config says otherwise.</summary>
@@ -68,6 +72,14 @@ namespace OdinsLatch.Tests
             Directory.CreateDirectory("BepInEx/config");
             File.WriteAllText($"BepInEx/config/{Plugin.Guid}.cfg", config);
             Manager = Chainloader.Load(others.Append(typeof(Plugin)).ToArray());
+        }
+
+        /// <summary>Loads the plugin as a plain door closer that shuts at once.</summary>
+        protected void LoadClosing()
+        {
+            Load();
+            Plugin.AlwaysClose.Value = true;
+            Plugin.CloseDelay.Value = 0f;
         }
 
         /// <summary>The reason's own lines and the shared ones, as the latch holds them.</summary>
